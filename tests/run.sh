@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# Builds SetupSupport.exe and runs it under mono as the installer does, checking exit code and message.
+set -u
+cd "$(dirname "$0")/.."
+dotnet build -c Release -nologo -v q SetupSupport.csproj >/tmp/setup-support-build.log 2>&1 || { cat /tmp/setup-support-build.log; echo "0 passed, 1 failed"; exit 1; }
+exe=bin/Release/net48/SetupSupport.exe
+home=$(mktemp -d); trap 'rm -rf "$home"' EXIT
+passed=0 failed=0
+# expect NAME CODE TEXT ARGS...: runs the exe with HOME at a temporary folder and compares exit code and output.
+expect(){ local name=$1 code=$2 text=$3 out rc; shift 3
+ out=$(env -u XDG_DATA_HOME HOME="$home" mono "$exe" "$@" 2>&1); rc=$?
+ if [ "$rc" = "$code" ] && [ "$out" = "$text" ]; then passed=$((passed+1)); echo "ok   $name"; else failed=$((failed+1)); echo "FAIL $name: exit $rc, output: $out"; fi; }
+fixed="$home/.local/share/Programs/LSSystem"
+expect "unknown operation at the fixed root loads the manifest" 2 "Unknown operation" bogus "$fixed" real
+expect "test mode refuses a root not named LSSystem" 2 "QA destination rejected" bogus "$home/LSS_InstallerTest_0123456789abcdef0123456789abcdef/Other" test
+expect "other modes refuse a root other than the fixed folder" 2 "固定のユーザー別保存先を使用してください" bogus "$home/elsewhere/LSSystem" real
+echo "$passed passed, $failed failed"
+[ "$failed" = 0 ]
