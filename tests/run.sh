@@ -6,13 +6,19 @@ dotnet build -c Release -nologo -v q SetupSupport.csproj >/tmp/setup-support-bui
 exe=bin/Release/net48/SetupSupport.exe
 home=$(mktemp -d); trap 'rm -rf "$home"' EXIT
 passed=0 failed=0
-# expect NAME CODE TEXT ARGS...: runs the exe with HOME at a temporary folder and compares exit code and output.
+run=(mono "$exe")
+# expect NAME CODE TEXT [ENV...] COMMAND...: runs the command through env with HOME at a temporary folder and compares exit code and output.
 expect(){ local name=$1 code=$2 text=$3 out rc; shift 3
- out=$(env -u XDG_DATA_HOME HOME="$home" mono "$exe" "$@" 2>&1); rc=$?
+ out=$(HOME="$home" env -u XDG_DATA_HOME "$@" 2>&1); rc=$?
  if [ "$rc" = "$code" ] && [ "$out" = "$text" ]; then passed=$((passed+1)); echo "ok   $name"; else failed=$((failed+1)); echo "FAIL $name: exit $rc, output: $out"; fi; }
 fixed="$home/.local/share/Programs/LSSystem"
-expect "unknown operation at the fixed root loads the manifest" 2 "Unknown operation" bogus "$fixed" real
-expect "test mode refuses a root not named LSSystem" 2 "QA destination rejected" bogus "$home/LSS_InstallerTest_0123456789abcdef0123456789abcdef/Other" test
-expect "other modes refuse a root other than the fixed folder" 2 "固定のユーザー別保存先を使用してください" bogus "$home/elsewhere/LSSystem" real
+expect "unknown operation at the fixed root loads the manifest" 2 "Unknown operation" "${run[@]}" bogus "$fixed" real
+expect "test mode refuses a root not named LSSystem" 2 "QA destination rejected" "${run[@]}" bogus "$home/LSS_InstallerTest_0123456789abcdef0123456789abcdef/Other" test
+expect "other modes refuse a root other than the fixed folder" 2 "固定のユーザー別保存先を使用してください" "${run[@]}" bogus "$home/elsewhere/LSSystem" real
+read -r _ _ _ _ _ session _ < /proc/$$/stat
+hash=$(printf %s alice | sha256sum | cut -c1-20)
+expect "mutex names LOGNAME's hash and the session" 0 "Local\\SignalDesktopTrial_v1_${hash}_$session" LOGNAME=alice USER=bob "${run[@]}" mutex
+expect "installer-mutex names the same hash" 0 "Global\\LSSInstaller_v1_$hash" LOGNAME=alice USER=bob "${run[@]}" installer-mutex
+expect "mutex needs a user name" 2 "Windows user unavailable" -u LOGNAME -u USER -u LNAME -u USERNAME "${run[@]}" mutex
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
