@@ -7,9 +7,9 @@ exe=bin/Release/net48/SetupSupport.exe
 home=$(mktemp -d); trap 'rm -rf "$home"' EXIT
 passed=0 failed=0
 run=(mono "$exe")
-# expect NAME CODE TEXT [ENV...] COMMAND...: runs the command through env with HOME at a temporary folder and compares exit code and output.
+# expect NAME CODE TEXT [ENV...] COMMAND...: runs the command through env with HOME at a temporary folder and UTF-8 output and compares exit code and output.
 expect(){ local name=$1 code=$2 text=$3 out rc; shift 3
- out=$(HOME="$home" env -u XDG_DATA_HOME "$@" 2>&1); rc=$?
+ out=$(HOME="$home" LC_ALL=C.UTF-8 env -u XDG_DATA_HOME "$@" 2>&1); rc=$?
  if [ "$rc" = "$code" ] && [ "$out" = "$text" ]; then passed=$((passed+1)); echo "ok   $name"; else failed=$((failed+1)); echo "FAIL $name: exit $rc, output: $out"; fi; }
 fixed="$home/.local/share/Programs/LSSystem"
 expect "unknown operation at the fixed root loads the manifest" 2 "Unknown operation" "${run[@]}" bogus "$fixed" real
