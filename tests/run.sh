@@ -2,9 +2,9 @@
 # Builds SetupSupport.exe and runs it under mono as the installer does, checking exit code and message.
 set -u
 cd "$(dirname "$0")/.."
-dotnet build -c Release -nologo -v q SetupSupport.csproj >/tmp/setup-support-build.log 2>&1 || { cat /tmp/setup-support-build.log; echo "0 passed, 1 failed"; exit 1; }
-exe=bin/Release/net48/SetupSupport.exe
 home=$(mktemp -d); trap 'rm -rf "$home"' EXIT
+dotnet build -c Release -nologo -v q SetupSupport.csproj >"$home/build.log" 2>&1 || { cat "$home/build.log"; echo "0 passed, 1 failed"; exit 1; }
+exe=bin/Release/net48/SetupSupport.exe
 passed=0 failed=0
 run=(mono "$exe")
 # expect NAME CODE TEXT [ENV...] COMMAND...: runs the command through env with HOME at a temporary folder and UTF-8 output and compares exit code and output.
