@@ -124,7 +124,7 @@ class SetupSupport{
   // only if they are present.
   if(o.state=="active"&&!removing){if(Hash(Path.Combine(c.Root,"LSSystem.exe"))!=expectedFiles["LSSystem.exe"]||Hash(Path.Combine(c.Root,"Uninstall.exe"))!=o.uninstaller)throw new IOException("本体またはアンインストーラーが変更されています");foreach(var item in o.files.Where(x=>x.Key.StartsWith("_internal/")||x.Key.StartsWith("signal-ui-v7/"))){if(File.Exists(Child(c.Root,item.Key))&&Hash(Child(c.Root,item.Key))!=item.Value)throw new IOException("管理対象ファイルが変更されています");}}
  }else if(IsRemovedLegacy(o)&&!removing){ValidateRemovedLegacy(c);}
- else if(o.format==1&&o.state=="active"&&o.version=="0.8.3"){if(!P.LegacyExecutables.Contains(Hash(Path.Combine(c.Root,"LSSystem.exe"))))throw new IOException("未対応または名前が変更された本体です");if(Hash(Path.Combine(c.Root,"Uninstall.exe"))!=P.LegacyUninstaller)throw new IOException("旧アンインストーラーが一致しません");foreach(var item in P.Files.Where(x=>x.Key.StartsWith("_internal/",StringComparison.OrdinalIgnoreCase)))if(Hash(Child(c.Root,item.Key))!=item.Value)throw new IOException("旧ランタイムが一致しません");}
+ else if(o.format==1&&o.state=="active"&&o.version=="0.8.3"&&!removing){if(!P.LegacyExecutables.Contains(Hash(Path.Combine(c.Root,"LSSystem.exe"))))throw new IOException("未対応または名前が変更された本体です");if(Hash(Path.Combine(c.Root,"Uninstall.exe"))!=P.LegacyUninstaller)throw new IOException("旧アンインストーラーが一致しません");foreach(var item in P.Files.Where(x=>x.Key.StartsWith("_internal/",StringComparison.OrdinalIgnoreCase)))if(Hash(Child(c.Root,item.Key))!=item.Value)throw new IOException("旧ランタイムが一致しません");}
  else throw new IOException("未対応の旧版です");
  return o;}
  /// <summary>
