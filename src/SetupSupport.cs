@@ -188,15 +188,15 @@ class SetupSupport{
  static void ValidateSibling(Context c,string path,string kind){if(!Eq(Path.GetDirectoryName(path),Path.GetDirectoryName(c.Root))||!Path.GetFileName(path).StartsWith(".LSSystem-"+kind+"-",StringComparison.Ordinal))throw new IOException("Recovery path rejected");Safe(path);}
  static void Install(Context c,string source,string uninstaller){
   Preflight(c);source=Canon(source);VerifySource(source);Safe(uninstaller);
-  bool legacyExe=DirExists(c.Root)&&File.Exists(Path.Combine(c.Root,Marker))&&IsRemovedLegacy(ReadOwner(c));
-  bool removedLegacyWithAlias=legacyExe&&ValidateRemovedLegacy(c);
+  bool removedLegacy=DirExists(c.Root)&&File.Exists(Path.Combine(c.Root,Marker))&&IsRemovedLegacy(ReadOwner(c));
+  bool removedLegacyWithAlias=removedLegacy&&ValidateRemovedLegacy(c);
   // Stage, backup and journal are siblings of root sharing one id, so the Directory.Move calls
   // stay within the same parent folder.
   var before=Snapshot(c);string id=Guid.NewGuid().ToString("N"),parent=Path.GetDirectoryName(c.Root);string stage=Path.Combine(parent,".LSSystem-stage-"+id),backup=Path.Combine(parent,".LSSystem-backup-"+id),journal=Path.Combine(parent,".LSSystem-recovery-"+id+".json");
   ValidateSibling(c,stage,"stage");ValidateSibling(c,backup,"backup");
   bool existed=DirExists(c.Root),backedUp=false,swapped=false,registryAndLinksCommitted=false;string expectedTree=existed?TreeState(c.Root):null;
   var result=new Owner{product=Product,path=c.Root,version=P.Version,state="active",format=2,test=c.Test,tree=P.Tree,uninstaller=Hash(uninstaller),files=new Dictionary<string,string>()};
-  var legacy=new{state=legacyExe?"legacy-0.8.3-removed":null,alias=removedLegacyWithAlias?LegacyAlias:null,aliasHash=removedLegacyWithAlias?Hash(Child(c.Root,LegacyAlias)):null,aliasReserve=removedLegacyWithAlias?Path.Combine(backup,LegacyAlias):null};
+  var legacy=new{state=removedLegacy?"legacy-0.8.3-removed":null,alias=removedLegacyWithAlias?LegacyAlias:null,aliasHash=removedLegacyWithAlias?Hash(Child(c.Root,LegacyAlias)):null,aliasReserve=removedLegacyWithAlias?Path.Combine(backup,LegacyAlias):null};
   // The journal is written before any change and names the stage, backup and metadata snapshot, so
   // an interrupted run can be recovered.
   MakeDir(parent);WriteJson(journal,new{root=c.Root,stage,backup,metadata=before,legacy,state="prepared"});
@@ -224,7 +224,7 @@ class SetupSupport{
    CheckMetadata(c,true);
    WriteJson(journal,new{root=c.Root,backup=backedUp?backup:null,metadata=before,legacy,state="complete"});
    if(c.Test)WriteJson(Path.Combine(c.Qa,"install-result.json"),new{installed=true,root=c.Root,backup=backedUp?backup:null,hashes=result.files});
-   Console.WriteLine("LSS 1.0.0 のインストールが完了しました。");if(legacyExe)Console.WriteLine("旧ファイルの退避先: "+backup);
+   Console.WriteLine("LSS 1.0.0 のインストールが完了しました。");if(removedLegacy)Console.WriteLine("旧ファイルの退避先: "+backup);
   }catch(Exception e){
    // Rollback runs in reverse order: the new root goes back to the stage name, the backup returns
    // to root, then metadata is restored. If rollback or the journal write fails, the error names
