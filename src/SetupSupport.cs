@@ -264,14 +264,14 @@ class SetupSupport{
  /// Any process running from under root blocks. A process whose module cannot be read blocks only
  /// if its name starts with LSSystem, and processes that exit during the scan are ignored.
  /// </summary>
- static void CheckRunning(Context c){foreach(var process in Process.GetProcesses())using(process){try{var module=process.MainModule;if(module==null)continue;string path=module.FileName;if(Canon(path).StartsWith(c.Root+"\\",StringComparison.OrdinalIgnoreCase))throw new IOException("保存先のアプリが起動中です。終了してから再実行してください。");}catch(Win32Exception){try{if(process.ProcessName.StartsWith("LSSystem",StringComparison.OrdinalIgnoreCase))throw new IOException("LSSの実行状態を確認できません");}catch(InvalidOperationException){}}catch(InvalidOperationException){}}}
+ static void CheckRunning(Context c){foreach(var process in Process.GetProcesses())using(process){try{var module=process.MainModule;if(module==null)continue;if(Canon(module.FileName).StartsWith(c.Root+"\\",StringComparison.OrdinalIgnoreCase))throw new IOException("保存先のアプリが起動中です。終了してから再実行してください。");}catch(Win32Exception){try{if(process.ProcessName.StartsWith("LSSystem",StringComparison.OrdinalIgnoreCase))throw new IOException("LSSの実行状態を確認できません");}catch(InvalidOperationException){}}catch(InvalidOperationException){}}}
  static int Main(string[] args){
   Context c=null;
   try{
    // Splitting "Local\SignalDesktopTrial_v1_<hash>_<session>" on '_' puts the user hash at index
    // 2. The installer name therefore varies by user but not by session.
-   if(args.Length==1&&args[0]=="mutex"){Console.WriteLine(MutexName());return 0;}if(args.Length==1&&args[0]=="installer-mutex"){string mutex=MutexName();Console.WriteLine("Global\\LSSInstaller_v1_"+mutex.Split('_')[2]);return 0;}
-   var assembly=typeof(SetupSupport).Assembly;using(var payloadStream=assembly.GetManifestResourceStream("payload.json"))using(var payloadReader=new StreamReader(payloadStream))P=Json.Deserialize<Payload>(payloadReader.ReadToEnd());
+   if(args.Length==1&&args[0]=="mutex"){Console.WriteLine(MutexName());return 0;}if(args.Length==1&&args[0]=="installer-mutex"){Console.WriteLine("Global\\LSSInstaller_v1_"+MutexName().Split('_')[2]);return 0;}
+   using(var payloadStream=typeof(SetupSupport).Assembly.GetManifestResourceStream("payload.json"))using(var payloadReader=new StreamReader(payloadStream))P=Json.Deserialize<Payload>(payloadReader.ReadToEnd());
    // The manifest must match the product, the version and the pinned hash of the main executable.
    if(P.Product!=Product||P.Version!="1.0.0"||P.Files["LSSystem.exe"]!="252bf0edcd3182390ae213de85be05a2d9cc5b7ba51a855e3eb4d4d1cc4af60d")throw new IOException("Invalid manifest");
    // args[1] is the root and args[2] the mode. Install also reads args[3] as the source and
